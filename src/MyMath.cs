@@ -13,5 +13,22 @@ namespace nanoRoverMath
             // as zero.
             return Math.Sign(Math.Round(f, 15));
         }
+
+        // y = f(x) with NCalc; false when the equation is empty or malformed.
+        public static bool calcEquation(string equation, double x, out double y)
+        {
+            y = double.NaN;
+            try
+            {
+                var e = new Expression(equation);
+                e.Parameters["x"] = x;
+                y = Convert.ToDouble(e.Evaluate());
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
     }
 }

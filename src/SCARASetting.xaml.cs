@@ -114,7 +114,6 @@ namespace nanoRoverMath
             // 入力値
             this.x = x;
             this.y = y;
-            // rad is not bound in this markup, so the ComboBox does not display it.
             this.rad = rad;
         }
     }

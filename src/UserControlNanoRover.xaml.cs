@@ -2144,7 +2144,7 @@ namespace nanoRoverMath
 
         public Point getRobotPos()
         {
-            return _robotPos;
+            return new Point(x, y);
         }
 
         // 2つの点の間の距離を求める
