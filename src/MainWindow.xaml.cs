@@ -111,10 +111,11 @@ namespace nanoRoverMath
             }
             if (getRobot() == scara)
             {
-                // The arm's reach; get_origin_xy is already in screen orientation (y down).
+                // The arm's reach; get_origin_xy is already in screen orientation (y down), so y is
+                // turned back before toCanvas.
                 double l, angle;
                 Point o = scara.get_origin_xy(out l, out angle);
-                o = new Point((o.X + Line.FIELD_RANGE) * GRAPH_SCALE, (o.Y + Line.FIELD_RANGE) * GRAPH_SCALE);
+                o = toCanvas(new Point(o.X, -o.Y));
                 addCircle(o, l * GRAPH_SCALE);
                 addCircle(o, scara.getNearUnreachableRadius() * GRAPH_SCALE);
             }
