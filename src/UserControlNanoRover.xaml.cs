@@ -754,13 +754,10 @@ namespace nanoRoverMath
                                         waittime += interval;
                                     } while (waittime <= (interval * 11));
 
-                                    // Not finding the banner sets threadExit, which ends the whole
-                                    // loop and not just this session.
                                     if (!(waittime <= (interval * 11)))
                                     {
                                         //timeout
                                         isTimeout = true;
-                                        threadExit = true;
                                     }
 
                                     Thread.Sleep(interval);
