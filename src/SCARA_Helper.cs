@@ -270,7 +270,9 @@ namespace nanoRoverMath
             for (i = 0x03; i < num_w; i++)
                 sum ^= sendbuf[i];
             sendbuf[num_w++] = sum;
-            if (_HidUart_Write(dev, sendbuf, num_w, len_w) != 0)
+            int ret = _HidUart_Write(dev, sendbuf, num_w, len_w);
+            Marshal.FreeCoTaskMem(len_w);
+            if (ret != 0)
                 return false;
             Console.WriteLine("HID_UART_SUCCESS");
             return ReadLocalEcho(dev, sendbuf, num_w);
@@ -283,37 +285,46 @@ namespace nanoRoverMath
             byte j = 0x00;
             IntPtr len_w = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(int)));
             IntPtr len_r = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(int)));
-            sendbuf[0x00] = 0XFA;
-            sendbuf[0x01] = 0XAF;
-            sendbuf[0x02] = id;
-            sendbuf[0x03] = 0X0F;
-            sendbuf[0x04] = 0X2A;
-            sendbuf[0x05] = 0X02;
-            sendbuf[0x06] = 0X00;
-            sum = sendbuf[0x02];
-            for (j = 0x03; j < 0x07; j++)
-                sum ^= sendbuf[j];
-            sendbuf[0x07] = sum;
-            _HidUart_Write(dev, sendbuf, 0X08, len_w);
-            if (!ReadLocalEcho(dev, sendbuf, 0X08))
-                return false;
-            // Only the low 16 bits of the written count are read.
-            if (Marshal.ReadInt16(len_w) < 0X08)
-                return false;
-            UInt32 num_r = 0x0A;
-            // The reply is 10 bytes, and the angle sits little endian at indexes 7 and 8.
-            _HidUart_Read(dev, readbuf, num_r, len_r);
-            if (Marshal.ReadInt16(len_r) < num_r)
-                return false;
-            sum = readbuf[0X02];
-            for (j = 0X03; j < num_r; j++)
-                sum ^= readbuf[j];
-            if (sum != sendbuf[0X07])
-                return false;
-            int data = ((readbuf[0x08] & 0xFF) << 8) | (readbuf[0x07] & 0xFF);
-            // getParam has 18 entries, so id must be below 18 or the store throws.
-            getParam[id] = (short)data;
-            return true;
+            try
+            {
+                sendbuf[0x00] = 0XFA;
+                sendbuf[0x01] = 0XAF;
+                sendbuf[0x02] = id;
+                sendbuf[0x03] = 0X0F;
+                sendbuf[0x04] = 0X2A;
+                sendbuf[0x05] = 0X02;
+                sendbuf[0x06] = 0X00;
+                sum = sendbuf[0x02];
+                for (j = 0x03; j < 0x07; j++)
+                    sum ^= sendbuf[j];
+                sendbuf[0x07] = sum;
+                _HidUart_Write(dev, sendbuf, 0X08, len_w);
+                if (!ReadLocalEcho(dev, sendbuf, 0X08))
+                    return false;
+                // Only the low 16 bits of the written count are read.
+                if (Marshal.ReadInt16(len_w) < 0X08)
+                    return false;
+                UInt32 num_r = 0x0A;
+                // The reply is 10 bytes, and the angle sits little endian at indexes 7 and 8.
+                if (_HidUart_Read(dev, readbuf, num_r, len_r) != 0 || Marshal.ReadInt16(len_r) < num_r)
+                    return false;
+                // The XOR over the reply from its id byte up to and including its checksum is
+                // zero when the reply is intact.
+                sum = readbuf[0X02];
+                for (j = 0X03; j < num_r; j++)
+                    sum ^= readbuf[j];
+                if (sum != 0)
+                    return false;
+                int data = ((readbuf[0x08] & 0xFF) << 8) | (readbuf[0x07] & 0xFF);
+                // getParam has 18 entries, so id must be below 18 or the store throws.
+                getParam[id] = (short)data;
+                return true;
+            }
+            finally
+            {
+                Marshal.FreeCoTaskMem(len_w);
+                Marshal.FreeCoTaskMem(len_r);
+            }
         }
         public bool RSMove(IntPtr dev, short[] sPoss, short sTime, byte id, byte num)
         {
@@ -350,7 +361,9 @@ namespace nanoRoverMath
                 sum ^= sendbuf[j];
             sendbuf[num_w++] = sum;
 
-            if (_HidUart_Write(dev, sendbuf, num_w, len_w) != 0)
+            int ret = _HidUart_Write(dev, sendbuf, num_w, len_w);
+            Marshal.FreeCoTaskMem(len_w);
+            if (ret != 0)
                 return false;
 
             return ReadLocalEcho(dev, sendbuf, num_w);
@@ -364,8 +377,10 @@ namespace nanoRoverMath
         {
             byte[] readbuf = new byte[1024];
             IntPtr len_w = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(int)));
-            _HidUart_Read(dev, readbuf, data_len, len_w);
-            int num_r = Marshal.ReadInt16(len_w);
+            int ret = _HidUart_Read(dev, readbuf, data_len, len_w);
+            // A failed read leaves the count unset, so it counts as no bytes.
+            int num_r = (ret == HID_UART_SUCCESS) ? Marshal.ReadInt16(len_w) : 0;
+            Marshal.FreeCoTaskMem(len_w);
             if (data_len != num_r) return false;
             for (int j = 0; j < num_r; j++)
                 if (readbuf[j] != sendbuf[j])
@@ -406,7 +421,9 @@ namespace nanoRoverMath
                 sum ^= sendbuf[i];
             sendbuf[num_w++] = sum;
 
-            if (_HidUart_Write(dev, sendbuf, num_w, len_w) != 0)
+            int ret = _HidUart_Write(dev, sendbuf, num_w, len_w);
+            Marshal.FreeCoTaskMem(len_w);
+            if (ret != 0)
                 return false;
             return ReadLocalEcho(dev, sendbuf, num_w);
         }

@@ -1007,12 +1007,13 @@ namespace nanoRoverMath
                         if (_comm)
                         {
                             IntPtr numDevices = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(int)));
-                            IntPtr uartHandle = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(int)));
+                            IntPtr uartHandle = IntPtr.Zero;
                             // Counts attached HID UART devices matching these ids; Open below uses
                             // the same pair with device index 0, so only the first matching device
                             // is used.
                             SCARA_Helper._HidUart_GetNumDevices(numDevices, 4292, 60032);
                             int num = cSCARA_Helper.GetIntFromPtr(numDevices);
+                            Marshal.FreeCoTaskMem(numDevices);
                             appendLogLine("通信を開始します...");
                             // The uint cast also makes a negative count non-zero, so the open call
                             // is still tried.

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using nanoRoverMath;
 using Xunit;
 
@@ -55,6 +56,14 @@ namespace nanoRoverMath.Tests
                 Assert.True(helper.RSTorqueOnOff(dev, true, 1, 5));
                 Assert.True(helper.RSMove(dev, new short[] { 100, -200, 300, 0, 50 }, 100, 1, 5));
                 Assert.True(helper.RSWriteMem(dev, 35, 1, 5, new byte[] { 100 }, 1));
+                // The angle query's echo, then servo 1's reply: angle 300 and its checksum.
+                byte[] echoAndReply = { 0xFA, 0xAF, 0x01, 0x0F, 0x2A, 0x02, 0x00, 0x26,
+                    0xFD, 0xDF, 0x01, 0x00, 0x2A, 0x02, 0x01, 0x2C, 0x01, 0x05 };
+                IntPtr len = Marshal.AllocCoTaskMem(4);
+                SCARA_Helper._HidUart_Write(dev, echoAndReply, (uint)echoAndReply.Length, len);
+                Marshal.FreeCoTaskMem(len);
+                Assert.True(helper.RSGetAngle(dev, 1));
+                Assert.Equal(300, SCARA_Helper.getParam[1]);
             }
             finally
             {
