@@ -87,6 +87,7 @@ namespace nanoRoverMath
 
         //デバックログ
         string consoleText="";
+        private readonly object consoleLock = new object();
         public void appendLogLine(string s)
         {
             appendLog(s + "\n");
@@ -96,7 +97,7 @@ namespace nanoRoverMath
         /// </summary>
         public void appendLog(string s)
         {
-            lock (consoleText)
+            lock (consoleLock)
             {
                 consoleText += s;
             }
@@ -110,7 +111,7 @@ namespace nanoRoverMath
         public string getLog()
         {
             string str = "";
-            lock (consoleText)
+            lock (consoleLock)
             {
                 str = String.Copy(consoleText);
                 consoleText = "";
@@ -512,9 +513,11 @@ namespace nanoRoverMath
             }
 
             //動作実行フラグ244が下がるまで待つ
+            // driveRobot runs under lock(moveRobot); the wait lets go of it, so the screen can
+            // still ask for a stop.
             do
             {
-                System.Threading.Thread.Sleep(100);
+                Monitor.Wait(moveRobot, 100);
                 //動作実行フラグ244が下がるまで読み待ちする
                 if (!readMemMap(memmap, ref serialPort, 244, 1))
                 {
@@ -790,8 +793,10 @@ namespace nanoRoverMath
                                     recvtext = recvtext.Replace("\n", "");
                                     if (recvtext.Length > 0)
                                     {
-                                        if (double.TryParse(recvtext, out WHEEL_WIDTH))
+                                        double val;
+                                        if (double.TryParse(recvtext, out val))
                                         {
+                                            WHEEL_WIDTH = val;
                                             // roverD is scaled by WHEELDEPTH_ROVERD_RATE. For
                                             // example, 0.0303 becomes 60.6 mm. The write-back in
                                             // the loop divides by the same factor.
@@ -816,8 +821,10 @@ namespace nanoRoverMath
                                     recvtext = recvtext.Replace("\n", "");
                                     if (recvtext.Length > 0)
                                     {
-                                        if (double.TryParse(recvtext, out WHEEL_ARC_LENGTH))
+                                        double val;
+                                        if (double.TryParse(recvtext, out val))
                                         {
+                                            WHEEL_ARC_LENGTH = val;
                                             WHEEL_ARC_LENGTH *= ARCLENGTH_TIRECIRCUM_RATE;
                                         }
                                     }
@@ -946,7 +953,8 @@ namespace nanoRoverMath
                                                 string wheelPWrite;
                                                 // Calibration values are written with "S" in the
                                                 // same scaling as the "G" read. Each write waits for
-                                                // "written" or "appended", or for an abort.
+                                                // "written" or "appended", or for an abort, and lets
+                                                // go of the lock while it waits.
                                                 wheelPWrite = "S roverD " + (this.WHEEL_WIDTH / WHEELDEPTH_ROVERD_RATE);
                                                 serialPort.WriteLine(wheelPWrite);
 
@@ -954,7 +962,7 @@ namespace nanoRoverMath
                                                 string tmp_wheelPWrite = "";
                                                 do
                                                 {
-                                                    Thread.Sleep(THREAD_INTERVAL);
+                                                    Monitor.Wait(moveRobot, THREAD_INTERVAL);
                                                     string recv=serialPort.ReadExisting();
                                                     tmp_wheelPWrite += recv;
                                                 }
@@ -967,7 +975,7 @@ namespace nanoRoverMath
                                                 tmp_wheelPWrite = "";
                                                 do
                                                 {
-                                                    Thread.Sleep(THREAD_INTERVAL);
+                                                    Monitor.Wait(moveRobot, THREAD_INTERVAL);
                                                     string recv = serialPort.ReadExisting();
                                                     tmp_wheelPWrite += recv;
                                                 }
@@ -1092,8 +1100,10 @@ namespace nanoRoverMath
                                                             lenDirToEncLR(moveRobot.len, moveRobot.dir, out encL, out encR);
                                                         }
                                                         //移動命令送信
-                                                        driveRobot(memmap, ref serialPort, encL, encR, spd, accel);
+                                                        // Running is set first, so a stop asked for
+                                                        // while driveRobot waits is kept.
                                                         moveRobot.moveStatus = MoveRobot.MoveStatus.Running;
+                                                        driveRobot(memmap, ref serialPort, encL, encR, spd, accel);
                                                         enableRun = false;
                                                         Console.WriteLine("MoveRobot.MoveStatus.RunRequest:");
                                                     }
@@ -1431,7 +1441,7 @@ namespace nanoRoverMath
             double _th_LapS_ = (-((double)(encL + encR) / HALFAROUND_ENC_COUNT) * Math.PI);
 
             //左右車輪の直線移動距離(encL>encRで正)[mm]
-            double len = ((encL - encR) / 2) * MILLI_ENC_RATE;
+            double len = ((encL - encR) / 2.0) * MILLI_ENC_RATE;
             // Turning radius |len / th|. It is only set when the robot both moves and turns, so a
             // pure spin or a pure straight move never divides by a zero angle.
             double abs_len_div_rad = 0;
@@ -1672,6 +1682,7 @@ namespace nanoRoverMath
                 {
                     if (drawAbortCheck())//描画キャンセル
                     {
+                        moveRobot.cmdSendStatusFlag = false;
                         this.lines = null;
                         _isDrawing = false;
                         return;
@@ -2023,7 +2034,7 @@ namespace nanoRoverMath
                                 {
                                     if (over2Pi > 0)
                                     {
-                                        absRadPerSec = (Math.PI * 2) - Math.Abs(absRadPerSec);
+                                        absRadPerSec = -MyMath.Sign(absRadPerSec) * ((Math.PI * 2) - Math.Abs(absRadPerSec));
                                     }
 
                                     //移動待機するのを移動コマンドの後ろに移動
@@ -2467,7 +2478,7 @@ namespace nanoRoverMath
                     {
                         foreach(string str in portnames)
                         {
-                            if (name.Contains(str))
+                            if (name.Contains("(" + str + ")"))
                             {
                                 removeLIst.Add(str);
                                 break;

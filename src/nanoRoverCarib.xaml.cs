@@ -184,11 +184,15 @@ namespace nanoRoverMath
                     {
                         parent.setPenStatus(true);
                         // 次のチェックを行うか問い合わせる
+                        // The timer pauses while a message box is open, so no tick runs this step
+                        // again behind it.
+                        dispatcherTimer.Stop();
                         if (MessageBox.Show(String.Format(Properties.Resources.nanoCarib_RunText2, TESTRUN_CIRCLE_RADIUS), this.Title, MessageBoxButton.OKCancel, MessageBoxImage.Information) == MessageBoxResult.OK)
                             testrunStatus = TESTRUN_STATUS.CIRCLE_PD;
                         else
                             // 試験走行終了
                             testrunStatus = TESTRUN_STATUS.NO_TEST;
+                        dispatcherTimer.Start();
                     }
                     break;
                 case TESTRUN_STATUS.CIRCLE_PD:
@@ -217,8 +221,10 @@ namespace nanoRoverMath
                     if (parent.isCanRunRobot() == true)
                     {
                         parent.setPenStatus(true);
+                        dispatcherTimer.Stop();
                         MessageBox.Show(Properties.Resources.nanoCarib_RunText3, this.Title, MessageBoxButton.OK, MessageBoxImage.Information);
                         testrunStatus = TESTRUN_STATUS.NO_TEST;
+                        dispatcherTimer.Start();
                     }
                     break;
                 case TESTRUN_STATUS.ABORT:
@@ -226,8 +232,10 @@ namespace nanoRoverMath
                     // mark the paper while the robot is being halted.
                     parent.stopMove();
                     parent.setPenStatus(true);
+                    dispatcherTimer.Stop();
                     MessageBox.Show(Properties.Resources.nanoCarib_RnStopText, this.Title, MessageBoxButton.OK, MessageBoxImage.Information);
                     testrunStatus = TESTRUN_STATUS.NO_TEST;
+                    dispatcherTimer.Start();
                     break;
             }
         }
