@@ -381,7 +381,7 @@ namespace nanoRoverMath
             // Sends each run of changed bytes as one "w <addr> <hex bytes>" line and clears their
             // flags, so only changed bytes go out. The inner loop also moves i, so the outer loop
             // goes on after the run. The byte it skips is the clean one that ended the run.
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < NanoRoverMemMap.MEMMAP_SIZE; i++)
             {
                 //タイムアウトなど何かしらの例外でデータ送信ができなかったら
                 //今実行中のロボットの動きを止めるために以下の処理を飛ばすように処理
@@ -390,7 +390,7 @@ namespace nanoRoverMath
                 {
                     //送信メモリのアドレスを合わせる
                     string send = "w " + i.ToString("X2") + " ";
-                    for (int j = i; j < 256; j++)
+                    for (int j = i; j < NanoRoverMemMap.MEMMAP_SIZE; j++)
                     {
                         if (memmap.getMemmapFlag(j))
                         {
@@ -480,24 +480,24 @@ namespace nanoRoverMath
             //モータードライバコマンド実行
             //コマンド→240：モータドライバ方式を行列駆動式に設定
             //メモリマップ置換コマンド
-            memmap.setValueSB(0xf0, 0x08);
+            memmap.setValueSB(NanoRoverMemMap.MU8_A_EN, 0x08);
             if (!writeExeMemMap(memmap, ref serialPort))
             {
                 return false;
             }
 
             //加速度の設定
-            memmap.setValueSW(166, (short)accel);
+            memmap.setValueSW(NanoRoverMemMap.MS16_P_ACC, (short)accel);
             //速度の設定
-            memmap.setValueSW(168, (short)spd);
+            memmap.setValueSW(NanoRoverMemMap.MS16_P_SPD, (short)spd);
 
             if (!writeExeMemMap(memmap, ref serialPort))
             {
                 return false;
             }
 
-            memmap.setValueSL(216, (int)encL);
-            memmap.setValueSL(220, (int)encR);
+            memmap.setValueSL(NanoRoverMemMap.MS32_P_PXIN, encL);
+            memmap.setValueSL(NanoRoverMemMap.MS32_P_PYIN, encR);
 
             if (!writeExeMemMap(memmap, ref serialPort))
             {
@@ -505,7 +505,7 @@ namespace nanoRoverMath
             }
 
             //動作実行フラグ244を立てる
-            memmap.setValueUB(244, 1);
+            memmap.setValueUB(NanoRoverMemMap.MU8_TRIG2, 1);
 
             if (!writeExeMemMap(memmap, ref serialPort))
             {
@@ -519,12 +519,12 @@ namespace nanoRoverMath
             {
                 Monitor.Wait(moveRobot, 100);
                 //動作実行フラグ244が下がるまで読み待ちする
-                if (!readMemMap(memmap, ref serialPort, 244, 1))
+                if (!readMemMap(memmap, ref serialPort, NanoRoverMemMap.MU8_TRIG2, 1))
                 {
                     return false;
                 }
             }
-            while ((memmap.getValueUB(244)&0x01) != 0);
+            while ((memmap.getValueUB(NanoRoverMemMap.MU8_TRIG2)&0x01) != 0);
 
             return true;
         }
@@ -858,21 +858,21 @@ namespace nanoRoverMath
                                         if (resetFlag)
                                         {
                                             //リスポーンコードを送付する
-                                            memmap.setValueUB(0x10, 7);//リスポーンへの移行命令
+                                            memmap.setValueUB(NanoRoverMemMap.MU8_O_EN, 7);//リスポーンへの移行命令
                                             if (!writeExeMemMap(memmap, ref serialPort))
                                             {
                                                 isTimeout = true;
                                                 break;
                                             }
                                             //リスポーンコードを無効にする
-                                            memmap.setValueUB(0xf0, 8);//便宜上リスポーンを抜けるつもり
+                                            memmap.setValueUB(NanoRoverMemMap.MU8_A_EN, 8);//便宜上リスポーンを抜けるつもり
                                             if (!writeExeMemMap(memmap, ref serialPort))
                                             {
                                                 isTimeout = true;
                                                 break;
                                             }
                                             //ldを抜ける
-                                            memmap.setValueUB(0xf4, 2);
+                                            memmap.setValueUB(NanoRoverMemMap.MU8_TRIG2, 2);
                                             if (!writeExeMemMap(memmap, ref serialPort))
                                             {
                                                 isTimeout = true;
@@ -885,29 +885,29 @@ namespace nanoRoverMath
                                         }
 
                                         //ロボットが送った応答が進む途中、あるいは目標値に達したかを受信する
-                                        if (!readMemMap(memmap, ref serialPort, 228, 1))
+                                        if (!readMemMap(memmap, ref serialPort, NanoRoverMemMap.MU8_P_NOW, 1))
                                         {
                                             isTimeout = true;
                                             break;
                                         }
                                         //回転確認用
-                                        if (!readMemMap(memmap, ref serialPort, 170, 1))
+                                        if (!readMemMap(memmap, ref serialPort, NanoRoverMemMap.MU8_P_STTS, 1))
                                         {
                                             isTimeout = true;
                                             break;
                                         }
                                         //ロボットが返したエンコーダ値送りなさい
-                                        if (!readMemMap(memmap, ref serialPort, 96, 12))
+                                        if (!readMemMap(memmap, ref serialPort, NanoRoverMemMap.MS32_M_POS0, 12))
                                         {
                                             isTimeout = true;
                                             break;
                                         }
 
                                         //PCに情報を取り込む
-                                        int robot_enc_l=memmap.getValueSL(96);
-                                        int robot_enc_r = memmap.getValueSL(100);
-                                        isCompleteRun = memmap.getValueUB(228);
-                                        isAborting=(memmap.getValueUB(170)==0x01);
+                                        int robot_enc_l=memmap.getValueSL(NanoRoverMemMap.MS32_M_POS0);
+                                        int robot_enc_r = memmap.getValueSL(NanoRoverMemMap.MS32_M_POS1);
+                                        isCompleteRun = memmap.getValueUB(NanoRoverMemMap.MU8_P_NOW);
+                                        isAborting=(memmap.getValueUB(NanoRoverMemMap.MU8_P_STTS)==0x01);
                                         
                                         //エンコーダ値を補正して
                                         if (!mapPosiEnableFlag)
@@ -991,11 +991,11 @@ namespace nanoRoverMath
                                                 // down.
                                                 if (moveRobot.isPenUp)
                                                 {
-                                                    memmap.setValueUB(241, 0x01);//ペンを上げるへの移行命令
+                                                    memmap.setValueUB(NanoRoverMemMap.MU8_PEN_SW, 0x01);//ペンを上げるへの移行命令
                                                 }
                                                 else
                                                 {
-                                                    memmap.setValueUB(241, 0x00);//ペンを下げるへの移行命令
+                                                    memmap.setValueUB(NanoRoverMemMap.MU8_PEN_SW, 0x00);//ペンを下げるへの移行命令
                                                 }
                                                 if (!writeExeMemMap(memmap, ref serialPort))
                                                 {
@@ -1032,7 +1032,7 @@ namespace nanoRoverMath
                                                     // Abort writes 2 to 0xF4, the same value as the last
                                                     // reset step. The previous counts are then taken as
                                                     // zero and the move is marked complete.
-                                                    memmap.setValueUB(0xf4, 2);
+                                                    memmap.setValueUB(NanoRoverMemMap.MU8_TRIG2, 2);
                                                     if (!writeExeMemMap(memmap, ref serialPort))
                                                     {
                                                         isTimeout = true;
@@ -2369,93 +2369,93 @@ namespace nanoRoverMath
             private bool[] memmapFlag = new bool[MEMMAP_SIZE];
             public byte getValueUB(int addr)
             {
-                return memmap[(int)addr];
+                return memmap[addr];
             }
             public sbyte getValueSB(int addr)
             {
-                return (sbyte)memmap[(int)addr];
+                return (sbyte)memmap[addr];
             }
             public ushort getValueUW(int addr)
             {
                 // Multi-byte values are stored with the low byte first. For example, bytes 2C 01
                 // read as 300.
-                return ((ushort)((memmap[(int)addr]) | (memmap[(int)addr + 1] << 8)));
+                return ((ushort)((memmap[addr]) | (memmap[addr + 1] << 8)));
             }
             public short getValueSW(int addr)
             {
-                return ((short)((memmap[(int)addr]) | (memmap[(int)addr + 1] << 8)));
+                return ((short)((memmap[addr]) | (memmap[addr + 1] << 8)));
             }
             public uint getValueUL(int addr)
             {
-                return ((uint)((memmap[(int)addr]) | ((uint)(memmap[(int)addr + 1] << 8)) | ((uint)(memmap[(int)addr + 2] << 16)) | ((uint)(memmap[(int)addr + 3] << 24))));
+                return ((uint)((memmap[addr]) | ((uint)(memmap[addr + 1] << 8)) | ((uint)(memmap[addr + 2] << 16)) | ((uint)(memmap[addr + 3] << 24))));
             }
             public int getValueSL(int addr)
             {
-                return ((int)((memmap[(int)addr]) | (memmap[(int)addr + 1] << 8) | (memmap[(int)addr + 2] << 16) | (memmap[(int)addr + 3] << 24)));
+                return ((int)((memmap[addr]) | (memmap[addr + 1] << 8) | (memmap[addr + 2] << 16) | (memmap[addr + 3] << 24)));
             }
             
             public bool getMemmapFlag(int addr)
             {
-                return memmapFlag[(int)addr];
+                return memmapFlag[addr];
             }
             public void setMemmapFlag(int addr,bool flag)
             {
-                memmapFlag[(int)addr] = flag;
+                memmapFlag[addr] = flag;
             }
 
 
             public void setReadValue(int addr, byte val)
             {
-                memmap[(int)addr] = val;
+                memmap[addr] = val;
             }
             //書き込みフラグを立ててあげましょう
             public void setValueUB(int addr, byte val)
             {
-                memmap[(int)addr] = val;
-                memmapFlag[(int)addr] = true;
+                memmap[addr] = val;
+                memmapFlag[addr] = true;
             }
             public void setValueSB(int addr, sbyte val)
             {
-                memmap[(int)addr] = (byte)(val & 0xff);
-                memmapFlag[(int)addr] = true;
+                memmap[addr] = (byte)(val & 0xff);
+                memmapFlag[addr] = true;
             }
             public void setValueUW(int addr, ushort val)
             {
-                memmap[(int)addr] = (byte)(val & 0xff);
-                memmap[(int)addr + 1] = (byte)((val >> 8) & 0xff);
-                memmapFlag[(int)addr] = true;
-                memmapFlag[(int)addr + 1] = true;
+                memmap[addr] = (byte)(val & 0xff);
+                memmap[addr + 1] = (byte)((val >> 8) & 0xff);
+                memmapFlag[addr] = true;
+                memmapFlag[addr + 1] = true;
             }
             public void setValueSW(int addr, short val)
             {
                 ushort val2 = (ushort)val;
-                memmap[(int)addr] = (byte)(val2 & 0xff);
-                memmap[(int)addr + 1] = (byte)((val2 >> 8) & 0xff);
-                memmapFlag[(int)addr] = true;
-                memmapFlag[(int)addr + 1] = true;
+                memmap[addr] = (byte)(val2 & 0xff);
+                memmap[addr + 1] = (byte)((val2 >> 8) & 0xff);
+                memmapFlag[addr] = true;
+                memmapFlag[addr + 1] = true;
             }
             public void setValueUL(int addr, uint val)
             {
-                memmap[(int)addr] = (byte)(val & 0xff);
-                memmap[(int)addr + 1] = (byte)((val >> 8) & 0xff);
-                memmap[(int)addr + 2] = (byte)((val >> 16) & 0xff);
-                memmap[(int)addr + 3] = (byte)((val >> 24) & 0xff);
-                memmapFlag[(int)addr] = true;
-                memmapFlag[(int)addr + 1] = true;
-                memmapFlag[(int)addr + 2] = true;
-                memmapFlag[(int)addr + 3] = true;
+                memmap[addr] = (byte)(val & 0xff);
+                memmap[addr + 1] = (byte)((val >> 8) & 0xff);
+                memmap[addr + 2] = (byte)((val >> 16) & 0xff);
+                memmap[addr + 3] = (byte)((val >> 24) & 0xff);
+                memmapFlag[addr] = true;
+                memmapFlag[addr + 1] = true;
+                memmapFlag[addr + 2] = true;
+                memmapFlag[addr + 3] = true;
             }
             public void setValueSL(int addr, int val)
             {
                 uint val2 = (uint)val;
-                memmap[(int)addr] = (byte)(val2 & 0xff);
-                memmap[(int)addr + 1] = (byte)((val2 >> 8) & 0xff);
-                memmap[(int)addr + 2] = (byte)((val2 >> 16) & 0xff);
-                memmap[(int)addr + 3] = (byte)((val2 >> 24) & 0xff);
-                memmapFlag[(int)addr] = true;
-                memmapFlag[(int)addr + 1] = true;
-                memmapFlag[(int)addr + 2] = true;
-                memmapFlag[(int)addr + 3] = true;
+                memmap[addr] = (byte)(val2 & 0xff);
+                memmap[addr + 1] = (byte)((val2 >> 8) & 0xff);
+                memmap[addr + 2] = (byte)((val2 >> 16) & 0xff);
+                memmap[addr + 3] = (byte)((val2 >> 24) & 0xff);
+                memmapFlag[addr] = true;
+                memmapFlag[addr + 1] = true;
+                memmapFlag[addr + 2] = true;
+                memmapFlag[addr + 3] = true;
             }
         }
 
