@@ -831,10 +831,8 @@ namespace nanoRoverMath
                                 }
 
                                 this.serialPort = serialPort;
-                                // These locals hold the last encoder counts read, not a position.
-                                // The bound position is this.x / this.y.
-                                int x = 0;//前回のエンコーダ値
-                                int y = 0;
+                                int prevEncL = 0;//前回のエンコーダ値
+                                int prevEncR = 0;
 
                                 lock (moveRobot)
                                 {
@@ -912,9 +910,9 @@ namespace nanoRoverMath
                                         //エンコーダ値を補正して
                                         if (!mapPosiEnableFlag)
                                         {
-                                            int cdiff_x = robot_enc_l - x;
-                                            int cdiff_y = robot_enc_r - y;
-                                            if (cdiff_x != 0 || cdiff_y != 0)
+                                            int cdiffL = robot_enc_l - prevEncL;
+                                            int cdiffR = robot_enc_r - prevEncR;
+                                            if (cdiffL != 0 || cdiffR != 0)
                                             {
                                                 GLOBALPOSITION gp = new GLOBALPOSITION();
                                                 gp.X = this.x;
@@ -922,7 +920,7 @@ namespace nanoRoverMath
                                                 // dir is kept in degrees for display and is turned
                                                 // into radians for the odometry step.
                                                 gp.Dir = (this.dir / 180) * Math.PI;
-                                                encToXYTH_Diff(cdiff_x, cdiff_y, ref gp);
+                                                encToXYTH_Diff(cdiffL, cdiffR, ref gp);
                                                 double th = gp.diff.th;
                                                 // Folds the heading into -π..π so the display stays
                                                 // within ±180°.
@@ -940,8 +938,8 @@ namespace nanoRoverMath
                                             }
 
                                         }
-                                        x = robot_enc_l;
-                                        y = robot_enc_r;
+                                        prevEncL = robot_enc_l;
+                                        prevEncR = robot_enc_r;
 
 
                                         lock (moveRobot)
@@ -1038,7 +1036,7 @@ namespace nanoRoverMath
                                                         isTimeout = true;
                                                         break;
                                                     }
-                                                    x = y = 0;
+                                                    prevEncL = prevEncR = 0;
                                                     moveRobot.moveStatus = MoveRobot.MoveStatus.CompleteRun;
                                                     break;
 
@@ -1161,7 +1159,7 @@ namespace nanoRoverMath
                     }
 
                     // Idle wait of 16 ms between connection attempts.
-                    Thread.Sleep(MIN_SPEED);
+                    Thread.Sleep(16);
                 }
                 return;
             }
@@ -1893,7 +1891,7 @@ namespace nanoRoverMath
                                 if (standByPenUp)
                                 {
 
-                                    bool isOverOneSideH3 = false;
+                                    bool isDriveBackward = false;
 
                                     //ペンを下ろすための進行方向への回転を行う
                                     double rotateDirection = Math.Atan2((geometryStack[j].p.Y - gpos.Y), (geometryStack[j].p.X - gpos.X)) - gpos.Dir;
@@ -1919,7 +1917,7 @@ namespace nanoRoverMath
                                     // travel.
                                     if (Math.Abs(rotateDirection) >= Math.PI / 2)
                                     {
-                                        isOverOneSideH3 = true;
+                                        isDriveBackward = true;
                                         if (MyMath.Sign(rotateDirection) > 0)
                                         {
                                             rotateDirection -= Math.PI;
@@ -1931,7 +1929,6 @@ namespace nanoRoverMath
                                     }
 
                                     //まず回転して
-                                    int RotateTurnDirection = MyMath.Sign(rotateDirection);
 
                                     waitUntilEndDrivePoint(0, rotateDirection, ref gpos, gpos.X, gpos.Y);
                                     
@@ -1940,7 +1937,7 @@ namespace nanoRoverMath
                                     //ターゲット方向に向けたのでいきます
 
                                     double rDir = hypot(new Point(gpos.X, gpos.Y), new Point(geometryStack[j].p.X, geometryStack[j].p.Y));
-                                    if (isOverOneSideH3)
+                                    if (isDriveBackward)
                                     {
                                         rDir = -rDir;
                                     }
@@ -2467,7 +2464,7 @@ namespace nanoRoverMath
         string[] getSerialPortList()
         {
             string[] portnames = System.IO.Ports.SerialPort.GetPortNames();
-            List<string> removeLIst = new List<string>();
+            List<string> usbPortList = new List<string>();
             foreach (System.Management.ManagementObject obj in new System.Management.ManagementClass("Win32_PnPEntity").GetInstances())
             {
                 string name = (string)obj.GetPropertyValue("Name");
@@ -2480,7 +2477,7 @@ namespace nanoRoverMath
                         {
                             if (name.Contains("(" + str + ")"))
                             {
-                                removeLIst.Add(str);
+                                usbPortList.Add(str);
                                 break;
                             }
                         }
@@ -2489,7 +2486,7 @@ namespace nanoRoverMath
                 }
             }
 
-            return removeLIst.ToArray();
+            return usbPortList.ToArray();
 
         }
     }
