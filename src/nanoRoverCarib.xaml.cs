@@ -166,7 +166,7 @@ namespace nanoRoverMath
                     if (parent.getPenStatusChgFlag() == false)
                     {
                         // 1mmあたりのエンコーダパルス数を求める
-                        double encMM = 2376.048 / wheelArcLength;
+                        double encMM = UserControlNanoRover.ENC_ROUND_COUNT / wheelArcLength;
                         // TESTRUN_LINE_LENGTH_MM進むエンコーダパルス数を求める
                         int left = (int)(TESTRUN_LINE_LENGTH_MM * encMM);
                         // The right wheel gets the negated count, so both wheels drive the robot
@@ -208,7 +208,7 @@ namespace nanoRoverMath
                     {
                         // 片輪で一周する距離
                         double r = wheelDepth * Math.PI * 2;
-                        double encMM = 2376.048 / wheelArcLength;
+                        double encMM = UserControlNanoRover.ENC_ROUND_COUNT / wheelArcLength;
                         // The left wheel stays still and acts as the pivot, so the circle radius
                         // equals the wheel depth.
                         int left = 0;
@@ -278,8 +278,8 @@ namespace nanoRoverMath
         private void Reset_Click(object sender, RoutedEventArgs e)
         {
             // 初期値を代入する
-            wheelDepth = 60.0;
-            wheelArcLength = 128.80;
+            wheelDepth = UserControlNanoRover.DEFAULT_WHEEL_WIDTH;
+            wheelArcLength = UserControlNanoRover.DEFAULT_WHEEL_ARC_LENGTH;
         }
 
         // テスト実行ボタン
