@@ -179,10 +179,10 @@ namespace nanoRoverMath
             }
             // Both arm joints are limited to ±135 degrees (ARM_RAD_RANGE units). The height in
             // sPos[2] is not clamped here.
-            if (sPos[0] < -1350) sPos[0] = -1350;
-            else if (sPos[0] > 1350) sPos[0] = 1350;
-            if (sPos[1] < -1350) sPos[1] = -1350;
-            else if (sPos[1] > 1350) sPos[1] = 1350;
+            if (sPos[0] < -ARM_RAD_RANGE) sPos[0] = -ARM_RAD_RANGE;
+            else if (sPos[0] > ARM_RAD_RANGE) sPos[0] = ARM_RAD_RANGE;
+            if (sPos[1] < -ARM_RAD_RANGE) sPos[1] = -ARM_RAD_RANGE;
+            else if (sPos[1] > ARM_RAD_RANGE) sPos[1] = ARM_RAD_RANGE;
             l = z;
             sPos[2] = HEIGHT_TO_RAD(l);
             // sPos needs at least 5 elements when num > 3, and at least 3 otherwise.
@@ -219,7 +219,7 @@ namespace nanoRoverMath
             if (num > 3)
             {
                 yaw = (sPos[3] + sPos[0] + sPos[1]) / 10.0;
-                w = RAD_TO_WIDTH((double)sPos[4], 1);
+                w = RAD_TO_WIDTH(sPos[4], 1);
             }
             else
                 yaw = w = 0;
@@ -272,7 +272,7 @@ namespace nanoRoverMath
             sendbuf[num_w++] = sum;
             int ret = _HidUart_Write(dev, sendbuf, num_w, len_w);
             Marshal.FreeCoTaskMem(len_w);
-            if (ret != 0)
+            if (ret != HID_UART_SUCCESS)
                 return false;
             Console.WriteLine("HID_UART_SUCCESS");
             return ReadLocalEcho(dev, sendbuf, num_w);
@@ -306,7 +306,7 @@ namespace nanoRoverMath
                     return false;
                 UInt32 num_r = 0x0A;
                 // The reply is 10 bytes, and the angle sits little endian at indexes 7 and 8.
-                if (_HidUart_Read(dev, readbuf, num_r, len_r) != 0 || Marshal.ReadInt16(len_r) < num_r)
+                if (_HidUart_Read(dev, readbuf, num_r, len_r) != HID_UART_SUCCESS || Marshal.ReadInt16(len_r) < num_r)
                     return false;
                 // The XOR over the reply from its id byte up to and including its checksum is
                 // zero when the reply is intact.
@@ -363,7 +363,7 @@ namespace nanoRoverMath
 
             int ret = _HidUart_Write(dev, sendbuf, num_w, len_w);
             Marshal.FreeCoTaskMem(len_w);
-            if (ret != 0)
+            if (ret != HID_UART_SUCCESS)
                 return false;
 
             return ReadLocalEcho(dev, sendbuf, num_w);
@@ -423,7 +423,7 @@ namespace nanoRoverMath
 
             int ret = _HidUart_Write(dev, sendbuf, num_w, len_w);
             Marshal.FreeCoTaskMem(len_w);
-            if (ret != 0)
+            if (ret != HID_UART_SUCCESS)
                 return false;
             return ReadLocalEcho(dev, sendbuf, num_w);
         }
