@@ -70,8 +70,6 @@ namespace nanoRoverMath
             // leaves x or y at its last valid value and flags the box instead.
             bool hasErrar1 = Validation.GetHasError(textBoxX);
             bool hasErrar2 = Validation.GetHasError(textBoxY);
-            var error1 = Validation.GetErrors(textBoxX);
-            var error2 = Validation.GetErrors(textBoxY);
 
             // エラー チェックするとき
             if (hasErrar1)

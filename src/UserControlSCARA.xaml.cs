@@ -168,8 +168,8 @@ namespace nanoRoverMath
         /// <summary>
         /// Limits are in tenths of a degree: ±1400 for actuators 0-1, ±1500 for 2-3, ±350 for 4.
         /// </summary>
-        private readonly short[] ROT_MIN = {-(short)140.0 * 10, -(short)140.0 * 10, -(short)150.0 * 10, -(short)150.0 * 10, -(short)35.0 * 10};    //対応するアームの最小値
-        private readonly short[] ROT_MAX = {(short)140.0 * 10, (short)140.0 * 10, (short)150.0 * 10, (short)150.0 * 10, (short)35.0 * 10};
+        private readonly short[] ROT_MIN = {-140 * 10, -140 * 10, -150 * 10, -150 * 10, -35 * 10};    //対応するアームの最小値
+        private readonly short[] ROT_MAX = {140 * 10, 140 * 10, 150 * 10, 150 * 10, 35 * 10};
         private SCARA_Helper cSCARA_Helper = new SCARA_Helper();
         private MoveArm _setpos = new MoveArm();
 
@@ -393,7 +393,6 @@ namespace nanoRoverMath
         // 数値が入力されたとき呼ばれる関数
         private void PropertyChangedCallBack(object sender, PropertyChangedEventArgs e)
         {
-            var hoge = e.PropertyName;
 
         }
 
@@ -410,8 +409,8 @@ namespace nanoRoverMath
             angle = cSCARA_Helper.getBASE_ANGLE();
             // A point 60 units from the base offset along the base angle. Y is negated here for
             // screen display.
-            var ofAngleX = Math.Cos((angle - 180) / 180.0 * Math.PI) * 60;
-            var ofAngleY = -Math.Sin((angle - 180) / 180.0 * Math.PI) * 60;
+            var ofAngleX = Math.Cos((angle - 180) / 180.0 * Math.PI) * SCARA_Helper.BASE_LEN;
+            var ofAngleY = -Math.Sin((angle - 180) / 180.0 * Math.PI) * SCARA_Helper.BASE_LEN;
             return new Point(ofx+ofAngleX, ofy+ofAngleY);
         }
 
@@ -437,8 +436,8 @@ namespace nanoRoverMath
 
             // Uses (180 - angle) with the Y offset not negated, unlike get_origin_xy; the result
             // is in the arm's own coordinates.
-            var ofAngleX = Math.Cos((180-angle) / 180.0 * Math.PI) * 60;
-            var ofAngleY = -Math.Sin((180-angle) / 180.0 * Math.PI) * 60;
+            var ofAngleX = Math.Cos((180-angle) / 180.0 * Math.PI) * SCARA_Helper.BASE_LEN;
+            var ofAngleY = -Math.Sin((180-angle) / 180.0 * Math.PI) * SCARA_Helper.BASE_LEN;
             Point originPos = new Point(ofx + ofAngleX, ofy + ofAngleY);
 
             Point pathPos = new Point(originPos.X - x, originPos.Y - y);
@@ -470,7 +469,7 @@ namespace nanoRoverMath
 
         public double getNearUnreachableRadius()
         {
-            return 60;
+            return SCARA_Helper.NEAR_UNREACHABLE_RANGE;
         }
         
 
@@ -542,7 +541,7 @@ namespace nanoRoverMath
         /// <param name="HAND"></param>
         private void waitUntilEndMove(ref SCARADrawPoint nowPos,double X, double Y, double Z, double ROT, double HAND)
         {
-            var id = new short[5];
+            var id = new short[AXIS_NUM];
             double dx = X - nowPos.x;
             double dy = Y - nowPos.y;
             double dz = Z - nowPos.z;
@@ -566,9 +565,8 @@ namespace nanoRoverMath
                 clen = Math.Abs(drot);
             }
             // Step length per tick in position units: drawSpeed (slider 0..1) plus
-            // MOVESPD_MIN_LEN, so 0.3 to 1.3. MOVESPD_LEN_RANGE is not used; the factor is the
-            // literal 1.
-            double spd = drawSpeed * 1 + MOVESPD_MIN_LEN;
+            // MOVESPD_MIN_LEN, so 0.3 to 1.3.
+            double spd = drawSpeed * MOVESPD_LEN_RANGE + MOVESPD_MIN_LEN;
             // Fraction of the segment added per 50 ms tick. Example: clen 13, drawSpeed 0.5 gives
             // spd 0.8 and d = 0.8 / 13, about 17 ticks. If clen is 0, d is infinity and one tick
             // reaches the end.
@@ -588,7 +586,7 @@ namespace nanoRoverMath
                     nowPos.z + (dz * par), 
                     nowPos.rot + (drot * par), 
                      nowPos.hand + (dhand * par), id, AXIS_SIGN, AXIS_NUM);
-                setPos(id, (short)waitTime);
+                setPos(id, waitTime);
                 // Sleeps waitTime * THREAD_INTERVAL = 50 ms, matching the 5-unit move time sent
                 // with the step, so each step ends as the next starts.
                 Thread.Sleep(waitTime* THREAD_INTERVAL);
@@ -598,9 +596,9 @@ namespace nanoRoverMath
 
         private void waitUntilEndMoveByTime(double X, double Y, double Z, double ROT, double HAND, short ipTime)
         {
-            short[] id = new short[5];
+            short[] id = new short[AXIS_NUM];
             cSCARA_Helper.pos_to_rad(X, Y, Z, ROT, HAND, id, AXIS_SIGN, AXIS_NUM);
-            setPos(id, (short)ipTime);
+            setPos(id, ipTime);
             // Waits ipTime * THREAD_INTERVAL ms in 10 ms slices, checking for abort each slice.
             // Example: PEN_UPDOWN_TIME 150 waits about 1.5 s.
             for (int i = 0; i < ipTime * THREAD_INTERVAL; i += THREAD_INTERVAL)
@@ -631,29 +629,28 @@ namespace nanoRoverMath
 
         private bool parseAndPushPointFromVarList(ref SCARADrawPoint p, Dictionary<string, object> dic,ref List<SCARADrawPoint> pointList)
         {
-            var h = dic;
             object o;
             if (dic.TryGetValue("x",out o)
                 &&o is double)
             {
                 p.x = (double)o;
             }
-            if (h.TryGetValue("y", out o)
+            if (dic.TryGetValue("y", out o)
                 && o is double)
             {
                 p.y = (double)o;
             }
-            if (h.TryGetValue("z", out o)
+            if (dic.TryGetValue("z", out o)
                 && o is double)
             {
                 p.z = (double)o;
             }
-            if (h.TryGetValue("wrist", out o)
+            if (dic.TryGetValue("wrist", out o)
                 && o is double)
             {
                 p.rot = (double)o;
             }
-            if (h.TryGetValue("finger", out o)
+            if (dic.TryGetValue("finger", out o)
                 && o is double)
             {
                 p.hand = (double)o;
@@ -874,16 +871,16 @@ namespace nanoRoverMath
                 switch (w.rad)
                 {
                     case 1:
-                        cSCARA_Helper.setBASE_ANGLE((double)90);
+                        cSCARA_Helper.setBASE_ANGLE(90);
                         break;
                     case 2:
-                        cSCARA_Helper.setBASE_ANGLE((double)180);
+                        cSCARA_Helper.setBASE_ANGLE(180);
                         break;
                     case 3:
-                        cSCARA_Helper.setBASE_ANGLE((double)270);
+                        cSCARA_Helper.setBASE_ANGLE(270);
                         break;
                     default:
-                        cSCARA_Helper.setBASE_ANGLE((double)0);
+                        cSCARA_Helper.setBASE_ANGLE(0);
                         break;
                 }
                 if (parent != null)
@@ -1011,7 +1008,7 @@ namespace nanoRoverMath
                             // Counts attached HID UART devices matching these ids; Open below uses
                             // the same pair with device index 0, so only the first matching device
                             // is used.
-                            SCARA_Helper._HidUart_GetNumDevices(numDevices, 4292, 60032);
+                            SCARA_Helper._HidUart_GetNumDevices(numDevices, SCARA_Helper.VID, SCARA_Helper.PID);
                             int num = cSCARA_Helper.GetIntFromPtr(numDevices);
                             Marshal.FreeCoTaskMem(numDevices);
                             appendLogLine("通信を開始します...");
@@ -1019,7 +1016,7 @@ namespace nanoRoverMath
                             // is still tried.
                             if ((uint)num > 0u)
                             {
-                                if (SCARA_Helper._HidUart_Open(out uartHandle, 0u, 4292, 60032) == 0)
+                                if (SCARA_Helper._HidUart_Open(out uartHandle, 0u, SCARA_Helper.VID, SCARA_Helper.PID) == SCARA_Helper.HID_UART_SUCCESS)
                                 {
                                     SCARA_Helper.SetTXOpenDrain(uartHandle);
                                     appendLogLine("ロボットに接続しました。");
@@ -1034,7 +1031,7 @@ namespace nanoRoverMath
                                         // communication error.
                                         if (prePow == null || prePow != _pow)
                                         {
-                                            if (cSCARA_Helper.RSTorqueOnOff(uartHandle, _pow,1,5) == false)
+                                            if (cSCARA_Helper.RSTorqueOnOff(uartHandle, _pow,1,AXIS_NUM) == false)
                                             {
                                                 isError = true;
                                                 break;
@@ -1064,7 +1061,7 @@ namespace nanoRoverMath
                                                     preTorqueTime = _setpos.ip_time * UserControlSCARA.THREAD_INTERVAL + 1000;
                                                     prePostureTorque = _setpos.id[4];
                                                 }
-                                                isError = cSCARA_Helper.RSMove(uartHandle, _setpos.id,_setpos.ip_time,1,5) == false;
+                                                isError = cSCARA_Helper.RSMove(uartHandle, _setpos.id,_setpos.ip_time,1,AXIS_NUM) == false;
                                                 // Cleared after each send, so a target is sent once;
                                                 // later cycles only refresh the memory write below
                                                 // until setPos queues another move.
@@ -1086,7 +1083,7 @@ namespace nanoRoverMath
                                         // This result overwrites isError, so a failed write here
                                         // is only seen by the isError check after the loop, and
                                         // the loop carries on.
-                                        isError = cSCARA_Helper.RSWriteMem(uartHandle, 35, (byte)1, (byte)5, new byte[] {k_p },1) == false;
+                                        isError = cSCARA_Helper.RSWriteMem(uartHandle, 35, 1, 5, new byte[] {k_p },1) == false;
                                         if (preTorqueTime > 0)
                                         {
                                             // Counted down once per loop pass on the assumption
@@ -1102,7 +1099,7 @@ namespace nanoRoverMath
                                     // the link is not used again before closing.
                                     if(!isError)
                                     {
-                                        cSCARA_Helper.RSTorqueOnOff(uartHandle,false, (byte)1, (byte)5);
+                                        cSCARA_Helper.RSTorqueOnOff(uartHandle,false, 1, AXIS_NUM);
                                     }
                                     else
                                     {
